@@ -101,7 +101,7 @@ namespace PhotoDownloader
 		static void BroadbandDownload()
 		{
 			RepositoryManager repoMgr = new RepositoryManager();
-			PhotoStream ps = new PhotoStream(repoMgr.DataDir, PhotoStream.Order.Ascending);
+			PhotoStream ps = new PhotoStream(repoMgr.DataDir, PhotoStream.Order.OldestFirst);
 			XmlDocument doc = new XmlDocument();
 			
 			try
