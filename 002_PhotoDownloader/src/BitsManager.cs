@@ -30,7 +30,8 @@ namespace PhotoDownloader
         {
             if (disposing)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(mgr);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(mgr))
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(mgr);
                 mgr = null;
             }
         }

@@ -47,9 +47,8 @@ namespace PhotoDownloader
 						if (key == null)
 							return 0;
 						string value = key.GetValue("SCRNSAVE.EXE") as string;
-						// Exits unless a screen saver is configured and it is not the one named
-						// here.
-						if (value == null || value.ToLower().EndsWith(@"\NoahSS.scr"))
+						// Exits unless the configured screen saver is the one named here.
+						if (value == null || !value.ToLower().EndsWith(@"\noahss.scr"))
 							return 0;
 					}
 				}
@@ -70,7 +69,7 @@ namespace PhotoDownloader
 				{
 					repoMgr = new RepositoryManager();
 					using (BitsManager bitsMgr = new BitsManager(
-						new SingleUrlSource("http://www.photoblog.example/blog/atom.xml?client=ss"),
+						new SingleUrlSource(Settings.Default.FeedUrl),
 						repoMgr.WorkDir, repoMgr.DataDir))
 					{
 						

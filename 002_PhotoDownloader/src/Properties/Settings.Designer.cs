@@ -12,5 +12,13 @@ namespace PhotoDownloader.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://www.photoblog.example/blog/atom.xml?client=ss")]
+        public string FeedUrl {
+            get {
+                return ((string)(this["FeedUrl"]));
+            }
+        }
     }
 }
