@@ -54,7 +54,7 @@ namespace PhotoCore
       return false;
     }
 
-    public void AddPhoto(params PhotoSpec[] specs)
+    private XmlDocument LoadIndex()
     {
       XmlDocument doc = new XmlDocument();
       doc.XmlResolver = null;
@@ -63,6 +63,12 @@ namespace PhotoCore
       } else {
 	doc.AppendChild(doc.CreateElement("photos"));
       }
+      return doc;
+    }
+
+    public void AddPhoto(params PhotoSpec[] specs)
+    {
+      XmlDocument doc = LoadIndex();
 
       foreach (PhotoSpec spec in specs) {
 	// Ids already in the file are skipped, so adding the same spec twice writes it once.
@@ -96,6 +102,20 @@ namespace PhotoCore
 
     public void AddPhotoDisabled(string id)
     {
+      XmlDocument doc = LoadIndex();
+      XmlElement photo = null;
+      foreach (XmlElement el in doc.SelectNodes("/photos/photo")) {
+	if (el.GetAttribute("id") == id) {
+	  photo = el;
+	}
+      }
+      if (photo == null) {
+	photo = doc.CreateElement("photo");
+	photo.SetAttribute("id", id);
+	doc.DocumentElement.AppendChild(photo);
+      }
+      photo.SetAttribute("disabled", "true");
+      doc.Save(xmlFilePath);
     }
 
     public Photo NextPhoto()
@@ -167,6 +187,13 @@ namespace PhotoCore
 	    specs.Reverse();
 	    break;
 	  case Order.Random:
+	    Random random = new Random();
+	    for (int i = specs.Count - 1; i > 0; i--) {
+	      int j = random.Next(i + 1);
+	      PhotoSpec swap = specs[i];
+	      specs[i] = specs[j];
+	      specs[j] = swap;
+	    }
 	    break;
 	}
       }

@@ -16,9 +16,9 @@ namespace PhotoCore
 	RotateFlipType.RotateNoneFlipX,
 	RotateFlipType.Rotate180FlipNone,
 	RotateFlipType.Rotate180FlipX,
-	RotateFlipType.Rotate270FlipX,
-	RotateFlipType.Rotate90FlipNone,
 	RotateFlipType.Rotate90FlipX,
+	RotateFlipType.Rotate90FlipNone,
+	RotateFlipType.Rotate270FlipX,
 	RotateFlipType.Rotate270FlipNone
     };
 
