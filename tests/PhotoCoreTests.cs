@@ -86,6 +86,16 @@ public class PhotoCoreTests : IDisposable
 	}
 
 	[Fact]
+	public void APhotoWithNoDateIsDatedByItsFile()
+	{
+		string file = Path.Combine(dir, "p.jpg");
+		File.Copy(Data("orientation6.jpg"), file);
+		File.WriteAllText(Path.Combine(dir, "index.xml"), "<photos><photo id='1' file='p.jpg' title='t1'/></photos>");
+		using (Photo photo = new PhotoStream(dir, PhotoStream.Order.OldestFirst).NextPhoto())
+			Assert.Equal(File.GetCreationTimeUtc(file), photo.DateTime);
+	}
+
+	[Fact]
 	public void AutoRotateTurnsImagesUprightAndGetDateTakenReadsExif()
 	{
 		using (Bitmap six = new Bitmap(Data("orientation6.jpg")))

@@ -158,6 +158,7 @@ namespace PhotoCore
 	return;
       }
       
+      DateTime stamp = File.GetLastWriteTimeUtc(xmlFilePath);
       List<PhotoSpec> specs = new List<PhotoSpec>();
       if (File.Exists(xmlFilePath)) {
 	XmlDocument doc = new XmlDocument();
@@ -174,7 +175,7 @@ namespace PhotoCore
 	  string title = GetAttribute(photo, "title");
 	  string desc = photo.InnerText;
 	  DateTime date;
-	  // A missing or malformed date leaves MinValue, which PhotoSpec then stores as text.
+	  // A missing or malformed date leaves MinValue, which PhotoSpec stores as no date.
 	  DateTime.TryParseExact(GetAttribute(photo, "date"), DATE_FORMAT, null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out date);
 
 	  specs.Add(new PhotoSpec(id, file, title, desc, date));
@@ -199,8 +200,8 @@ namespace PhotoCore
       }
 
       lock (this) {
-	// Stamped after loading, so a write during the load triggers another reload next time.
-	lastRefresh = File.GetLastWriteTimeUtc(xmlFilePath);
+	// Stamped with the time read before loading, so a write during the load triggers another reload next time.
+	lastRefresh = stamp;
 	this.specs = specs;
 	pos = 0;
       }
@@ -241,8 +242,9 @@ namespace PhotoCore
       this.file = file;
       this.title = title;
       this.desc = desc;
-      // Stored as text in DATE_FORMAT, the same form AddPhoto writes into the index.
-      this.date = date.ToString(PhotoStream.DATE_FORMAT);
+      // Stored as text in DATE_FORMAT, the same form AddPhoto writes into the index; MinValue,
+      // meaning no date, is stored empty so that ToPhoto falls back to the file's creation time.
+      this.date = date == DateTime.MinValue ? string.Empty : date.ToString(PhotoStream.DATE_FORMAT);
     }
 
     public Photo ToPhoto(string baseDir)
