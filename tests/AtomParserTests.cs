@@ -13,6 +13,7 @@ public class AtomParserTests
     <content type='text/html' mode='escaped' xml:base='http://photos.test/blog/'>&lt;img src='bare.jpg'&gt;
       &lt;a href='big/p1.jpg?a=1&amp;amp;b=2'&gt;&lt;img src='small/p1.jpg'&gt;&lt;/a&gt;</content>
   </entry>
+  <entry><id>tag:rel</id><title>Relative</title><content type='text/html' mode='escaped' xml:base='blog/'>&lt;img src='p.jpg'&gt;</content></entry>
   <entry><id>tag:2</id><title>Words</title><content type='text/html' mode='escaped'>no picture</content></entry>
   <entry>
     <id>tag:3</id><title>Inline</title><issued>2006-05-02T09:30:00Z</issued>

@@ -110,6 +110,18 @@ public class DownloaderTests : IDisposable
 	}
 
 	[Fact]
+	public void UninstallRemovesTheKeyOfAJobThatIsGone()
+	{
+		Bits.GUID jobId = Run(WriteFeed()).jobId;
+		Bits.IBackgroundCopyJob job;
+		new Bits.BackgroundCopyManager2_0Class().GetJob(ref jobId, out job);
+		job.Cancel();
+		using (BitsManager mgr = new BitsManager(new SingleUrlSource(""), work, data))
+			mgr.Uninstall();
+		Assert.Null(Registry.CurrentUser.OpenSubKey(REG_KEY));
+	}
+
+	[Fact]
 	public void OperationRoundTripsAndRejectsAMalformedString()
 	{
 		string s = "FetchPhotos|" + Guid.NewGuid().ToString("d");

@@ -84,7 +84,7 @@ namespace PhotoDownloader
 				// The content's xml:base is the only base used to resolve a relative image link; a
 				// base on the entry or feed is not consulted.
 				if (contentNode.HasAttribute("base", XML_NAMESPACE))
-					contentUri = new Uri(contentNode.GetAttribute("base", XML_NAMESPACE));
+					contentUri = new Uri(contentNode.GetAttribute("base", XML_NAMESPACE), UriKind.RelativeOrAbsolute);
 
 				string firstImage = ExtractFirstImage(content);
 				if (firstImage == null)

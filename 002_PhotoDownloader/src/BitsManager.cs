@@ -84,8 +84,17 @@ namespace PhotoDownloader
                 return;
             Bits.GUID jobId = op.jobId;
             Bits.IBackgroundCopyJob job;
-            mgr.GetJob(ref jobId, out job);
-            job.Cancel();
+            try
+            {
+                mgr.GetJob(ref jobId, out job);
+                job.Cancel();
+            }
+            catch (COMException e)
+            {
+                // A job that no longer exists has nothing to cancel; its record is still dropped.
+                if (e.ErrorCode != unchecked((int)0x80200001)) // BG_E_NOT_FOUND
+                    throw;
+            }
             CurrentOperation = null;
         }
 

@@ -36,61 +36,70 @@ namespace PhotoDownloader
 				if (!fMutex)
 					return 1;
 
-				Application.EnableVisualStyles();
-				Application.SetCompatibleTextRenderingDefault(false);
-
-				if (!uninstall)
-				{
-					// Are we running as a screen saver?
-					using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop"))
-					{
-						if (key == null)
-							return 0;
-						string value = key.GetValue("SCRNSAVE.EXE") as string;
-						// Exits unless the configured screen saver is the one named here.
-						if (value == null || !value.ToLower().EndsWith(@"\noahss.scr"))
-							return 0;
-					}
-				}
-
-				// No is the default button, so pressing Enter keeps the photos.
-				if (uninstall &&
-					MessageBox.Show(
-						"If you're planning on reinstalling the screen saver,\r\nyou may not want to delete the photos that have already\r\nbeen downloaded.\r\n\r\n" +
-						"Would you like to delete all of the downloaded photos\r\nfor this screensaver?",
-						"Delete", MessageBoxButtons.YesNo,MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2)
-							== DialogResult.No)
-				{
-					return 0;
-				}
-
-				RepositoryManager repoMgr;
 				try
 				{
-					repoMgr = new RepositoryManager();
-					using (BitsManager bitsMgr = new BitsManager(
-						new SingleUrlSource(Settings.Default.FeedUrl),
-						repoMgr.WorkDir, repoMgr.DataDir))
+					Application.EnableVisualStyles();
+					Application.SetCompatibleTextRenderingDefault(false);
+
+					if (!uninstall)
 					{
-						
-						if (!uninstall)
+						// Are we running as a screen saver?
+						using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop"))
 						{
-							bitsMgr.ExecuteWhatever();
-						}
-						else
-						{
-							bitsMgr.Uninstall();
-							// Downloads are cancelled before the store is deleted, so no job
-							// writes into it afterwards.
-							repoMgr.DestroyAllData();
+							if (key == null)
+								return 0;
+							string value = key.GetValue("SCRNSAVE.EXE") as string;
+							// Exits unless the configured screen saver is the one named here.
+							if (value == null || !value.ToLower().EndsWith(@"\noahss.scr"))
+								return 0;
 						}
 					}
+
+					// No is the default button, so pressing Enter keeps the photos.
+					if (uninstall &&
+						MessageBox.Show(
+							"If you're planning on reinstalling the screen saver,\r\nyou may not want to delete the photos that have already\r\nbeen downloaded.\r\n\r\n" +
+							"Would you like to delete all of the downloaded photos\r\nfor this screensaver?",
+							"Delete", MessageBoxButtons.YesNo,MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2)
+								== DialogResult.No)
+					{
+						return 0;
+					}
+
+					RepositoryManager repoMgr;
+					try
+					{
+						repoMgr = new RepositoryManager();
+						using (BitsManager bitsMgr = new BitsManager(
+							new SingleUrlSource(Settings.Default.FeedUrl),
+							repoMgr.WorkDir, repoMgr.DataDir))
+						{
+						
+							if (!uninstall)
+							{
+								bitsMgr.ExecuteWhatever();
+							}
+							else
+							{
+								bitsMgr.Uninstall();
+								// Downloads are cancelled before the store is deleted, so no job
+								// writes into it afterwards.
+								repoMgr.DestroyAllData();
+							}
+						}
+					}
+					catch (Exception ex)
+					{
+						Trace.Fail(ex.ToString());
+						// Exit code 2 means failure, 1 means another copy was running, 0 otherwise.
+						return 2;
+					}
 				}
-				catch (Exception ex)
+				finally
 				{
-					Trace.Fail(ex.ToString());
-					// Exit code 2 means failure, 1 means another copy was running, 0 otherwise.
-					return 2;
+					// Released before the handle is closed, so a waiting /uninstall gets the mutex rather than
+					// an abandoned one.
+					mtx.ReleaseMutex();
 				}
 			}
 			return 0;
