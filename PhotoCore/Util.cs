@@ -76,8 +76,8 @@ namespace PhotoCore
     {
       result = new Size();
 
-      double ratioW = (double)image.Width / (double)constrain.Width;
-      double ratioH = (double)image.Height / (double)constrain.Height;
+      double ratioW = (double)image.Width / constrain.Width;
+      double ratioH = (double)image.Height / constrain.Height;
 
       // Images that already fit are kept at their own size unless stretch is set. Fill scales by
       // the smaller ratio so the result covers the area; otherwise the larger ratio makes it fit
@@ -85,9 +85,9 @@ namespace PhotoCore
       if (stretch || ratioW > 1.0 || ratioH > 1.0) {
 	double ratio;
 	if (fill) {
-	  ratio = (double)Math.Min(ratioW, ratioH);
+	  ratio = Math.Min(ratioW, ratioH);
 	} else {
-	  ratio = (double)Math.Max(ratioW, ratioH);
+	  ratio = Math.Max(ratioW, ratioH);
 	}
 	result.Width = (int)(image.Width / ratio);
 	result.Height = (int)(image.Height / ratio);

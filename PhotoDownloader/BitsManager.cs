@@ -30,8 +30,8 @@ namespace PhotoDownloader
         {
             if (disposing)
             {
-                if (System.Runtime.InteropServices.Marshal.IsComObject(mgr))
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(mgr);
+                if (Marshal.IsComObject(mgr))
+                    Marshal.ReleaseComObject(mgr);
                 mgr = null;
             }
         }
@@ -43,7 +43,7 @@ namespace PhotoDownloader
         {
             get
             {
-                using (RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(REG_KEY, false))
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(REG_KEY, false))
                 {
                     if (rk == null)
                         return null;
@@ -52,7 +52,7 @@ namespace PhotoDownloader
             }
             set
             {
-                using (RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(REG_KEY))
+                using (RegistryKey rk = Registry.CurrentUser.CreateSubKey(REG_KEY))
                 {
                     if (rk == null)
                         throw new IOException("Could not create registry key " + REG_KEY);
@@ -70,7 +70,7 @@ namespace PhotoDownloader
             Abort();
             try
             {
-                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(REG_KEY);
+                Registry.CurrentUser.DeleteSubKeyTree(REG_KEY);
             }
             catch (ArgumentException)
             {
@@ -310,9 +310,8 @@ namespace PhotoDownloader
 
         private static string GuidToFilename(Guid g, string extension)
         {
-            string str = g.ToString("d");
             // "d" format gives 36 characters without braces, e.g. 36 + ".xml" = 40 characters.
-            return str.Trim('{', '}') + extension;
+            return g.ToString("d").Trim('{', '}') + extension;
         }
 
 

@@ -206,7 +206,7 @@ namespace PhotoDownloader
 					}
 				}
 			}
-			catch (System.Net.WebException)
+			catch (WebException)
 			{
 				return null;
 			}
